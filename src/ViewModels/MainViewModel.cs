@@ -1,7 +1,18 @@
+using System.Windows;
 using GarriTra.Models;
 
 namespace GarriTra.ViewModels
 {
+    /// <summary>
+    /// Ordering of name and number parts in generated file names.
+    /// </summary>
+    public enum FileNameFormat
+    {
+        NumberName,
+        NameNumber,
+        NumberOnly
+    }
+
     /// <summary>
     /// Top-level view model. It owns one instance of each tool's view model for the lifetime of the
     /// window, plus the window chrome state.
@@ -62,6 +73,8 @@ namespace GarriTra.ViewModels
 
         private void Minimize()
         {
+            // SetCurrentValue keeps the window's IsMaximized trigger in force.
+            Application.Current.MainWindow.SetCurrentValue(Window.WindowStateProperty, WindowState.Minimized);
         }
 
         private void Maximize()
@@ -73,6 +86,7 @@ namespace GarriTra.ViewModels
 
         private void Close()
         {
+            Application.Current.MainWindow.Close();
         }
     }
 }
