@@ -12,5 +12,10 @@ namespace GarriTra.Views
             // instances.
             DataContext = new TitleProcessViewModel();
         }
+
+        private void Cancel_Click(object sender, System.Windows.RoutedEventArgs e)
+        {
+            (DataContext as TitleProcessViewModel)?.Cancel();
+        }
     }
 }
