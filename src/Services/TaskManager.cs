@@ -11,9 +11,10 @@ namespace GarriTra.Services;
 public class TaskManager : IDisposable
 {
     private readonly ConcurrentQueue<TaskInfo> _taskQueue = new();
-    private readonly CancellationTokenSource _cancellationTokenSource = new();
+    private CancellationTokenSource _cancellationTokenSource = new();
     private readonly List<Task> _runningTasks = new();
     private bool _isDisposed;
+    private int _queueLoopStarted;
 
     public event Action<TaskInfo>? TaskStarted;
     public event Action<TaskInfo>? TaskCompleted;
@@ -40,8 +41,8 @@ public class TaskManager : IDisposable
 
         _taskQueue.Enqueue(taskInfo);
 
-        // A new queue loop starts only when the running list is empty.
-        if (_runningTasks.Count == 0)
+        // The first task starts the one queue loop, which serves the manager until it is disposed.
+        if (Interlocked.Exchange(ref _queueLoopStarted, 1) == 0)
         {
             _ = ProcessQueueAsync();
         }
@@ -52,10 +53,14 @@ public class TaskManager : IDisposable
 
     private async Task ProcessQueueAsync()
     {
-        while (!_cancellationTokenSource.Token.IsCancellationRequested && !_isDisposed)
+        while (!_isDisposed)
         {
             if (_taskQueue.TryDequeue(out var taskInfo))
             {
+                // Taken before any wait, so a task dequeued before CancelAllTasks sees that
+                // cancellation.
+                var token = _cancellationTokenSource.Token;
+
                 // At the concurrency limit, waits for any running task to finish before starting
                 // another.
                 if (_runningTasks.Count >= MaxConcurrentTasks)
@@ -63,7 +68,7 @@ public class TaskManager : IDisposable
                     await Task.WhenAny(_runningTasks.ToArray());
                 }
 
-                var task = ExecuteTaskAsync(taskInfo);
+                var task = ExecuteTaskAsync(taskInfo, token);
                 _runningTasks.Add(task);
 
                 // Finished tasks are pruned only after a new task is added, so the count can
@@ -72,14 +77,13 @@ public class TaskManager : IDisposable
             }
             else
             {
-                // Polls an empty queue every 100 ms; cancelling the token ends the wait with an
-                // OperationCanceledException.
-                await Task.Delay(100, _cancellationTokenSource.Token);
+                // Polls an empty queue every 100 ms until the manager is disposed.
+                await Task.Delay(100);
             }
         }
     }
 
-    private async Task ExecuteTaskAsync(TaskInfo taskInfo)
+    private async Task ExecuteTaskAsync(TaskInfo taskInfo, CancellationToken token)
     {
         try
         {
@@ -94,7 +98,7 @@ public class TaskManager : IDisposable
                 ProgressUpdated?.Invoke(taskInfo.Name, p);
             });
 
-            await taskInfo.TaskFunc(_cancellationTokenSource.Token, progress);
+            await taskInfo.TaskFunc(token, progress);
 
             taskInfo.Status = TaskStatus.Completed;
             taskInfo.EndTime = DateTime.Now;
@@ -118,6 +122,15 @@ public class TaskManager : IDisposable
     public void CancelAllTasks()
     {
         _cancellationTokenSource.Cancel();
+        // Tasks still waiting in the queue end cancelled too.
+        while (_taskQueue.TryDequeue(out var pending))
+        {
+            pending.Status = TaskStatus.Cancelled;
+            pending.EndTime = DateTime.Now;
+            TaskCompleted?.Invoke(pending);
+        }
+        // A fresh source, so tasks enqueued from now on run.
+        _cancellationTokenSource = new();
     }
 
     public void Dispose()
