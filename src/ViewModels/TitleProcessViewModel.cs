@@ -262,20 +262,20 @@ public class TitleProcessViewModel : ViewModelBase
             {
                 for (int i = 0; i < titles.Length; i++)
                 {
-                    // Cancellation is polled per title, so the loop exits with a break and no
-                    // exception; the partial results are still joined and reported as complete.
-                    if (_cts.Token.IsCancellationRequested)
-                        break;
+                    // Cancellation is polled per title; Clear or Cancel ends the run as cancelled,
+                    // and the partial results are dropped.
+                    _cts.Token.ThrowIfCancellationRequested();
 
                     var title = titles[i];
                     var processed = ProcessTitle(title, forbiddenList);
 
-                    // A null result means the line is dropped; every kept line, even one left
-                    // unchanged, adds to ModifiedCount.
+                    // A null result means the line is dropped; only a kept line that was changed
+                    // adds to ModifiedCount.
                     if (processed != null)
                     {
                         results.Add(processed);
-                        ModifiedCount++;
+                        if (processed != title)
+                            ModifiedCount++;
                     }
                     else
                     {
