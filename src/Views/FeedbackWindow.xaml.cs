@@ -364,8 +364,7 @@ namespace GarriTra.Views
                 // 当前仅保存到本地
                 try
                 {
-                    // SaveFeedbackToLocal catches its own errors, so this path always reports
-                    // Success as true.
+                    // A failed save throws and is reported below, so the window stays open.
                     SaveFeedbackToLocal(feedback);
                     return new FeedbackResult { Success = true, Message = "反馈已保存，感谢您的宝贵意见！" };
                 }
@@ -411,7 +410,8 @@ namespace GarriTra.Views
             }
             catch
             {
-                // 保存失败不影响主要功能
+                // 保存失败交给调用方报告，反馈不会被静默丢弃
+                throw;
             }
         }
 
