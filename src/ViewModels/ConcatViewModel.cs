@@ -259,9 +259,17 @@ namespace GarriTra.ViewModels
 
             if (dialog.ShowDialog() == true)
             {
-                // Write errors are not caught here and propagate out of the command.
-                File.WriteAllText(dialog.FileName, content);
-                MessageBox.Show("文件已保存", "成功", MessageBoxButton.OK, MessageBoxImage.Information);
+                // A write error (locked, read-only or denied file) is shown instead of escaping
+                // the command.
+                try
+                {
+                    File.WriteAllText(dialog.FileName, content);
+                    MessageBox.Show("文件已保存", "成功", MessageBoxButton.OK, MessageBoxImage.Information);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show($"保存失败: {ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
 

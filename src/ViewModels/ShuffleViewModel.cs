@@ -268,9 +268,17 @@ namespace GarriTra.ViewModels
 
             if (dialog.ShowDialog() == true)
             {
-                // Any write error propagates from this command handler uncaught.
-                File.WriteAllText(dialog.FileName, content);
-                MessageBox.Show("文件已保存", "成功", MessageBoxButton.OK, MessageBoxImage.Information);
+                // A write error (locked, read-only or denied file) is shown instead of escaping
+                // the command.
+                try
+                {
+                    File.WriteAllText(dialog.FileName, content);
+                    MessageBox.Show("文件已保存", "成功", MessageBoxButton.OK, MessageBoxImage.Information);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show($"保存失败: {ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
     }
