@@ -34,7 +34,7 @@ public static class EncodingHelper
         // This check only runs when the earlier ones fail; a file starting FF FE 00 00 is reported
         // as UTF-16 LE by the FF FE check.
         if (bytes[0] == 0x00 && bytes[1] == 0x00 && bytes[2] == 0xFE && bytes[3] == 0xFF)
-            return Encoding.UTF32;
+            return new UTF32Encoding(true, true);
 
         // 检测是否为GBK编码（仅当BOM不存在时）
         return DetectEncodingFromContent(filePath);
