@@ -117,8 +117,8 @@ namespace GarriTra.Views
             return new AppSettings();
         }
 
-        /// <summary>保存设置</summary>
-        private void SaveSettings()
+        /// <summary>保存设置，失败时返回 false</summary>
+        private bool SaveSettings()
         {
             try
             {
@@ -128,11 +128,13 @@ namespace GarriTra.Views
                 });
                 // Overwrites the whole file; settings absent from AppSettings are not preserved.
                 File.WriteAllText(_settingsFilePath, json);
+                return true;
             }
             catch (Exception ex)
             {
                 MessageBox.Show($"保存设置失败：{ex.Message}", "错误",
                     MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
             }
         }
 
@@ -268,8 +270,8 @@ namespace GarriTra.Views
         /// <summary>保存设置</summary>
         private void SaveSettings_Click(object sender, RoutedEventArgs e)
         {
-            SaveSettings();
-            MessageBox.Show("设置已保存", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
+            if (SaveSettings())
+                MessageBox.Show("设置已保存", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         /// <summary>刷新缓存</summary>
