@@ -137,11 +137,12 @@ namespace GarriTra.ViewModels
 
         /// <summary>
         /// async void because it is a command handler; ProcessShuffle catches every exception
-        /// itself, so none escapes to the dispatcher.
+        /// itself, so none escapes to the dispatcher. The plain shuffle drops repeats when the
+        /// deduplicate-before-shuffle option is on.
         /// </summary>
         private async void Shuffle()
         {
-            await ProcessShuffle(false);
+            await ProcessShuffle(DeduplicateBeforeShuffle);
         }
 
         private async void ShuffleAndDedup()
