@@ -171,10 +171,10 @@ namespace GarriTra.ViewModels
                 {
                     // This divides by the tag price, so a tag of 0 throws DivideByZeroException,
                     // which is caught below. For example, tag 100, rate 20, coupon 10, cost 60
-                    // gives 90. The result is shown with F0, so a fractional discount is rounded
-                    // in the text.
+                    // gives 90. The field keeps two decimals like the other solved fields; the
+                    // summary text shows it with F0.
                     shopDiscount = (tagPrice.Value * profitRate.Value / 100m + coupon.Value + costPrice.Value) / tagPrice.Value * 100m;
-                    ShopDiscount = shopDiscount.Value.ToString("F0");
+                    ShopDiscount = shopDiscount.Value.ToString("F2");
                     // A percentage divided by 10 is the discount written in tenths, so 90% is
                     // shown as 9.0.
                     calculatedValueText = $"店铺折扣 = {shopDiscount.Value:F0}% ({shopDiscount.Value / DISCOUNT_DIVISOR:F1}折)";
