@@ -104,10 +104,10 @@ namespace GarriTra.ViewModels
         }
 
         /// <summary>
-        /// Index 5 is the custom entry; this number must match the Platform.Custom cast in Concat
-        /// and the check in CanConcat.
+        /// The list index of the custom entry is the value of Platform.Custom, as Concat's cast
+        /// assumes.
         /// </summary>
-        public bool IsCustomPlatform => SelectedPlatformIndex == 5;
+        public bool IsCustomPlatform => SelectedPlatformIndex == (int)Platform.Custom;
 
         public long TotalCount
         {
@@ -227,7 +227,7 @@ namespace GarriTra.ViewModels
 
             // A custom template must contain the {id} placeholder, otherwise every generated link
             // would be identical.
-            if (SelectedPlatformIndex == 5 && (string.IsNullOrWhiteSpace(CustomTemplate) || !CustomTemplate.Contains("{id}")))
+            if (SelectedPlatformIndex == (int)Platform.Custom && (string.IsNullOrWhiteSpace(CustomTemplate) || !CustomTemplate.Contains("{id}")))
                 return false;
 
             return true;
