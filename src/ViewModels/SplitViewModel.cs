@@ -185,11 +185,11 @@ namespace GarriTra.ViewModels
             string baseName = GetBaseFileName();
             string ext = ".txt";
 
-            return FileNameFormatIndex switch
+            return (FileNameFormat)FileNameFormatIndex switch
             {
-                0 => $"{index}_{baseName}{ext}",
-                1 => $"{baseName}_{index}{ext}",
-                2 => $"{index}{ext}",
+                FileNameFormat.NumberName => $"{index}_{baseName}{ext}",
+                FileNameFormat.NameNumber => $"{baseName}_{index}{ext}",
+                FileNameFormat.NumberOnly => $"{index}{ext}",
                 _ => $"{baseName}_{index}{ext}"
             };
         }
@@ -254,11 +254,11 @@ namespace GarriTra.ViewModels
                 ? Path.GetExtension(SelectedFile) 
                 : ".txt";
             
-            string fileName = FileNameFormatIndex switch
+            string fileName = (FileNameFormat)FileNameFormatIndex switch
             {
-                0 => $"{index}_{baseName}{ext}",
-                1 => $"{baseName}_{index}{ext}",
-                2 => $"{index}{ext}",
+                FileNameFormat.NumberName => $"{index}_{baseName}{ext}",
+                FileNameFormat.NameNumber => $"{baseName}_{index}{ext}",
+                FileNameFormat.NumberOnly => $"{index}{ext}",
                 _ => $"{baseName}_{index}{ext}"
             };
 
