@@ -181,7 +181,6 @@ namespace GarriTra.ViewModels
                 // the same output path.
                 var outputFile = System.IO.Path.Combine(OutputDirectory, $"merged_{DateTime.Now:yyyyMMdd_HHmmss}.txt");
                 var fileCount = Files.Count;
-                var processedCount = 0;
 
                 // Files is copied to a list so the service works on a fixed snapshot even if the
                 // user edits the collection during the await.
@@ -190,7 +189,6 @@ namespace GarriTra.ViewModels
                     {
                         CurrentFile = fileName;
                         Progress = progress;
-                        processedCount = (int)((progress / 100.0) * fileCount);
                         StatusMessage = $"正在合并: {fileName}";
                     });
 
