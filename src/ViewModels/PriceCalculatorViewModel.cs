@@ -80,9 +80,9 @@ namespace GarriTra.ViewModels
 
         public PriceCalculatorViewModel()
         {
-            CalculateCommand = new RelayCommand(() => Calculate(), () => CanCalculate());
-            ClearCommand = new RelayCommand(() => Clear(), null);
-            CopyResultCommand = new RelayCommand(() => CopyResult(), () => !string.IsNullOrEmpty(ResultText));
+            CalculateCommand = new RelayCommand(Calculate, CanCalculate);
+            ClearCommand = new RelayCommand(Clear);
+            CopyResultCommand = new RelayCommand(CopyResult, () => !string.IsNullOrEmpty(ResultText));
         }
 
         private bool CanCalculate()
