@@ -227,7 +227,7 @@ namespace GarriTra.ViewModels
 
             // A custom template must contain the {id} placeholder, otherwise every generated link
             // would be identical.
-            if (SelectedPlatformIndex == (int)Platform.Custom && (string.IsNullOrWhiteSpace(CustomTemplate) || !CustomTemplate.Contains("{id}")))
+            if (IsCustomPlatform && (string.IsNullOrWhiteSpace(CustomTemplate) || !CustomTemplate.Contains("{id}")))
                 return false;
 
             return true;
